@@ -13,7 +13,7 @@ namespace SipLine.WebSetup
 {
     sealed class WebSetupForm : Form
     {
-        const string BaseUrl = "https://updates.example";
+        static readonly string BaseUrl = Environment.GetEnvironmentVariable("SIPLINE_UPDATE_URL") ?? "https://updates.example";
         const string LatestEndpoint = "/api/updates/latest";
 
         private Label _lblTitle, _lblSubtitle, _lblStatus;
