@@ -19,7 +19,6 @@ namespace SipLine.WebSetup.Tests
     static class TestServer
     {
         public static readonly byte[] Installer = File.ReadAllBytes(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SipLineSetup.exe"));
-        public static readonly string InstallerHash = Sha256(Installer);
         static readonly List<string> _requests = new List<string>();
         static readonly HttpListener _listener = new HttpListener();
         static volatile Func<string, byte[]> _answer;
@@ -38,11 +37,16 @@ namespace SipLine.WebSetup.Tests
             new Thread(Serve) { IsBackground = true }.Start();
         }
 
-        /// <summary>Serves the release JSON ("HASH" stands for the installer's SHA256) and the installer under /files/.</summary>
-        public static void Release(string json)
+        /// <summary>
+        /// Serves the release JSON ("HASH" stands for the installer's SHA256) and the installer
+        /// (the SipLineSetup stand-in unless another is given) under /files/setup.*.
+        /// </summary>
+        public static void Release(string json, byte[] installer = null)
         {
-            Answer(path => path == "/api/updates/latest" ? (json == null ? null : Encoding.UTF8.GetBytes(json.Replace("HASH", InstallerHash)))
-                : path.StartsWith("/files/setup.") ? Installer : null);
+            installer = installer ?? Installer;
+            string hash = Sha256(installer);
+            Answer(path => path == "/api/updates/latest" ? (json == null ? null : Encoding.UTF8.GetBytes(json.Replace("HASH", hash)))
+                : path.StartsWith("/files/setup.") ? installer : null);
         }
 
         public static string Sha256(byte[] bytes)

@@ -88,9 +88,7 @@ namespace SipLine.WebSetup.Tests
                 new CompilerParameters { GenerateExecutable = true, OutputAssembly = failingSetup },
                 "static class Setup { static int Main() { return 3; } }");
             Assert.Empty(compiled.Errors);
-            byte[] setup = File.ReadAllBytes(failingSetup);
-            TestServer.Answer(path => path == "/api/updates/latest"
-                ? Encoding.UTF8.GetBytes(ExeRelease.Replace("HASH", TestServer.Sha256(setup))) : setup);
+            TestServer.Release(ExeRelease, File.ReadAllBytes(failingSetup));
             AssertFails("Installation failed (exit code 3).");
         }
 
@@ -99,7 +97,7 @@ namespace SipLine.WebSetup.Tests
         {
             int fetches = 0;
             TestServer.Answer(path => path == "/api/updates/latest"
-                ? Encoding.UTF8.GetBytes(ExeRelease.Replace("HASH", TestServer.InstallerHash)
+                ? Encoding.UTF8.GetBytes(ExeRelease.Replace("HASH", TestServer.Sha256(TestServer.Installer))
                     .Replace("setup.exe", ++fetches == 1 ? "gone.exe" : "setup.exe"))
                 : path == "/files/setup.exe" ? TestServer.Installer : null);
             var window = new SetupWindow();
