@@ -89,13 +89,13 @@ namespace SipLine.WebSetup
                 for (int attempt = 0; attempt < fetchDelays.Length; attempt++)
                 {
                     if (worker.CancellationPending) { e.Cancel = true; return; }
-                    if (attempt > 0) System.Threading.Thread.Sleep(fetchDelays[attempt]);
+                    if (attempt > 0) Thread.Sleep(fetchDelays[attempt]);
                     try
                     {
                         info = FetchLatestRelease();
                         break;
                     }
-                    catch (System.Exception fetchEx)
+                    catch (Exception fetchEx)
                     {
                         lastFetchError = fetchEx;
                     }
@@ -126,7 +126,7 @@ namespace SipLine.WebSetup
                     if (attempt > 0)
                     {
                         Report(worker, 5, "Refreshing download link...");
-                        System.Threading.Thread.Sleep(attempt * 2000);
+                        Thread.Sleep(attempt * 2000);
                         try
                         {
                             var refreshed = FetchLatestRelease();
@@ -141,11 +141,11 @@ namespace SipLine.WebSetup
                         DownloadFile(worker, info, destPath);
                         downloaded = true;
                     }
-                    catch (System.Net.WebException wex)
+                    catch (WebException wex)
                     {
-                        var resp = wex.Response as System.Net.HttpWebResponse;
-                        if (resp != null && (resp.StatusCode == System.Net.HttpStatusCode.Forbidden ||
-                            resp.StatusCode == System.Net.HttpStatusCode.NotFound) &&
+                        var resp = wex.Response as HttpWebResponse;
+                        if (resp != null && (resp.StatusCode == HttpStatusCode.Forbidden ||
+                            resp.StatusCode == HttpStatusCode.NotFound) &&
                             attempt < 2)
                         {
                             // Retry with refreshed info on 403/404
@@ -153,7 +153,7 @@ namespace SipLine.WebSetup
                         }
                         if (attempt >= 2) throw;
                     }
-                    catch (System.Exception)
+                    catch (Exception)
                     {
                         if (attempt >= 2) throw;
                     }
@@ -281,7 +281,7 @@ namespace SipLine.WebSetup
             }
 
             using (resp)
-            using (var reader = new StreamReader(resp.GetResponseStream(), System.Text.Encoding.UTF8))
+            using (var reader = new StreamReader(resp.GetResponseStream(), Encoding.UTF8))
             {
                 string json = reader.ReadToEnd();
                 var info = new ReleaseInfo
@@ -355,7 +355,7 @@ namespace SipLine.WebSetup
             string actual = null;
             for (int i = 0; i < waits.Length; i++)
             {
-                if (i > 0) System.Threading.Thread.Sleep(waits[i]);
+                if (i > 0) Thread.Sleep(waits[i]);
                 try
                 {
                     using (var sha = SHA256.Create())
