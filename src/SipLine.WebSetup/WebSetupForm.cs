@@ -400,13 +400,11 @@ namespace SipLine.WebSetup
                             Path.Combine(Path.GetTempPath(), "sipline-websetup.log") + "\"",
                 UseShellExecute = false
             };
-            int result;
             using (var p = Process.Start(psi))
             {
                 p.WaitForExit();
-                result = p.ExitCode;
+                return p.ExitCode;
             }
-            return result;
         }
 
         /// <summary>
